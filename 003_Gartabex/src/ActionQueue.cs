@@ -101,8 +101,10 @@ namespace Gartabex
                         added[action.Key] = action.Entity;
                         break;
                     case EntityActionType.Change:
-                        added.Remove(action.Key);
-                        changed[action.Key] = action.Entity;
+                        if (added.ContainsKey(action.Key))
+                            added[action.Key] = action.Entity;
+                        else
+                            changed[action.Key] = action.Entity;
                         break;
                     case EntityActionType.Delete:
                         added.Remove(action.Key);

@@ -213,13 +213,13 @@ namespace Gartabex
 
         public IEnumerable<int> Bits(int elementBits, int byteOffset = 0)
         {
-            for (var i = byteOffset; i < Data.Length * 8 - elementBits + 1; i+= elementBits)
+            for (var i = byteOffset * 8; i < Data.Length * 8 - elementBits + 1; i+= elementBits)
                 yield return GetBits(i, elementBits);
         }
 
         public IEnumerable<int> SignedBits(int elementBits, int byteOffset = 0)
         {
-            for (var i = byteOffset; i < Data.Length * 8 - elementBits + 1; i += elementBits)
+            for (var i = byteOffset * 8; i < Data.Length * 8 - elementBits + 1; i += elementBits)
                 yield return GetSignedBits(i, elementBits);
         }
 

@@ -74,7 +74,7 @@ namespace Gartabex
                 return;
             lock (_locker)
             {
-                if (_items.Count > _cfg.MaxSize)
+                while (_items.Count > _cfg.MaxSize)
                 {
                     T last = _items.Last.Value;
                     _lookup.Remove(_cfg.Index(last));
