@@ -27,7 +27,7 @@ namespace SLP.Net
 
         private const int FAULT_DELAY = 3;
 
-        private void enqueAction(Action work, int wait = 0)
+        private void enqueAction(System.Action work, int wait = 0)
         {
             if (wait > 0)
                 Task.Factory.StartNew(() =>

@@ -1,0 +1,6 @@
+namespace SLP.Model
+{
+    public class Clock : DeviceRecord
+    {
+    }
+}
