@@ -1,6 +1,8 @@
+using Microsoft.Web.Administration;
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
 
 namespace SlpConfig
 {
@@ -59,6 +61,47 @@ namespace SlpConfig
             // Throws if an extracted file already exists, which is why CreateFolder empties the
             // folder first.
             ZipFile.ExtractToDirectory(path, Folder);
+        }
+
+        /// <summary>
+        /// Fills the shared state from the named IIS site; without one, only the name and the
+        /// default port.
+        /// </summary>
+        protected Site readSite(string name, int defaultPort)
+        {
+            Name = name;
+            var site = IISManager.Instance.GetSite(name);
+            Exists = site != null;
+            Folder = site.PhysicalPath();
+            Port = Exists ? site.Port() : defaultPort;
+            Root = Exists ? site.Root() : Uri;
+            Version = site.SlpVersion();
+            return site;
+        }
+
+        /// <summary>
+        /// Writes the folder and port back to the site and commits them.
+        /// </summary>
+        protected Site writeSite()
+        {
+            var site = IISManager.Instance.GetSite(Name);
+            site.SetPhysicalPath(Folder);
+            site.BindToPort(Port);
+            IISManager.Instance.Server.CommitChanges();
+            return site;
+        }
+
+        /// <summary>
+        /// Downloads the CDN's package to a temporary file and returns its path.
+        /// </summary>
+        protected string download(string package)
+        {
+            var file = Path.GetTempFileName();
+            using (var client = new WebClient())
+            {
+                client.DownloadFile(Manager.Instance.Configuration.CDN + package, file);
+            }
+            return file;
         }
 
         #endregion
