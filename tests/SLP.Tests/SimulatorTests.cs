@@ -165,6 +165,7 @@ namespace SLP.Tests
                 Assert.Equal("X-Other", (string)saved["TokenHeader"]);
                 Assert.Equal(0, _device.Operators.Count());
                 Assert.Equal(0, AppConfig.Instance.Device.Id);
+                SimulatorFixture.WaitFor(() => !_device.Connected);
             }
             finally
             {
