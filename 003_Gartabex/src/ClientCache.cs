@@ -58,12 +58,12 @@ namespace Gartabex
             _diffId = long.Parse(diff.DiffId);
             lock (_locker)
             {
+                foreach (TKey item in diff.Deleted)
+                    delete(item);
                 foreach (T item in diff.Added)
                     add(item);
                 foreach (T item in diff.Changed)
                     update(item);
-                foreach (TKey item in diff.Deleted)
-                    delete(item);
             }
             ensureMaxSize();
         }

@@ -65,6 +65,12 @@ namespace SLP.Tests
             cache.Refresh();
             Assert.Equal("TWO", cache.GetAll("name.StartsWith(\"T\")").Single().Name);
             Assert.Equal(1, cache.Count);
+
+            // A key deleted and created again between two refreshes holds the new entity.
+            server.Delete(2);
+            server.Create(new Item { Id = 2, Name = "new" });
+            cache.Refresh();
+            Assert.Equal("new", cache.GetAll().Single().Name);
         }
 
         [Fact]
