@@ -14,7 +14,7 @@ namespace SLP.Net
         private HttpClient _apiClient;
         private string _token;
 
-        private async Task<string> apiCall(string endpoint, HttpMethod method, string json = null, bool auth = true)
+        private async Task<string> apiCall(string endpoint, HttpMethod method, string json = null, bool auth = true, bool retry = true)
         {
             if (string.IsNullOrEmpty(AppConfig.Instance.ApiRoot))
                 return null;
@@ -36,8 +36,11 @@ namespace SLP.Net
 
             if (rsp.IsSuccessStatusCode)
                 response = await rsp.Content.ReadAsStringAsync();
-            else if ((rsp.StatusCode == HttpStatusCode.Forbidden) || (rsp.StatusCode == HttpStatusCode.Unauthorized))
+            else if (auth && retry && ((rsp.StatusCode == HttpStatusCode.Forbidden) || (rsp.StatusCode == HttpStatusCode.Unauthorized)))
+            {
                 DeviceLogin();
+                response = await apiCall(endpoint, method, json, auth, false);
+            }
             else
                 throw new HttpRequestException(rsp.ReasonPhrase);
 

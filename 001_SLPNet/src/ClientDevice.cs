@@ -68,6 +68,7 @@ namespace SLP.Net
                             if (x.ApiRoot != apiRoot)
                             {
                                 _firstSync = true;
+                                _lastActionId = 0;
                                 x.ApiRoot = apiRoot;
                                 x.Device = new SlpDevice();
                                 _operatorDiff = null;
@@ -306,9 +307,9 @@ namespace SLP.Net
                 {
                     var tests = Tests.GetAll();
 
+                    Faulted = false;
                     if (tests.Any())
                     {
-                        Faulted = false;
                         var errors = ApiClient.Instance.PostAsync<List<EntityError>>("api/tests/bulkcreate",
                                                                                     tests.ToJson(false),
                                                                                     true)

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Gartabex;
 using Newtonsoft.Json.Linq;
 using SLP.Net;
@@ -64,6 +67,16 @@ namespace SLP.Tests
                     new { Id = 1, Serial = ClientDevice.Instance.Serial, Data = new { ESD = new { Wlo = lo, Whi = 2 * lo, Flo = lo, Fhi = 2 * lo } } }
                 }
             }.ToJson());
+        }
+
+        /// <summary>
+        /// A new stand-in on the same port and data, which knows none of the old tokens.
+        /// </summary>
+        public void RestartApi()
+        {
+            _api.Stop();
+            _api = new ApiServer(new Uri(ApiRoot).Port, DataFile, "SLP.AH", ApiOutput);
+            _api.Start();
         }
 
         public string Connect()
@@ -194,6 +207,47 @@ namespace SLP.Tests
             Assert.Null(SimulatorFixture.Send("Serial|000000000000|ABCDEF123456"));
             Assert.Null(SimulatorFixture.Send($"Serial|{serial}|ABC"));
             Assert.Equal(serial, _device.Serial);
+        }
+
+        [Fact]
+        public void RefusedCallLogsInAgainOnceAndARefusedLoginEnds()
+        {
+            SimulatorFixture.WaitFor(() => _device.Operators.Count() == 2);
+            _fixture.RestartApi();
+            Assert.Equal(2, ApiClient.Instance.GetAsync<List<SLP.Model.Operator>>("api/operators?take=0").Result.Count);
+
+            string root = $"http://127.0.0.1:{SimulatorFixture.FreePort()}/";
+            var refusing = new HttpListener();
+            refusing.Prefixes.Add(root);
+            refusing.Start();
+            Task.Run(() =>
+            {
+                while (refusing.IsListening)
+                    try
+                    {
+                        var context = refusing.GetContext();
+                        context.Response.StatusCode = 401;
+                        context.Response.Close();
+                    }
+                    catch (HttpListenerException)
+                    {
+                    }
+            });
+            AppConfig.Instance.ApiRoot = root;
+            try
+            {
+                Assert.True(Task.Run(() => ApiClient.Instance.DeviceLogin()).Wait(5000));
+                var refused = Assert.Throws<AggregateException>(() => ApiClient.Instance.GetAsync<List<SLP.Model.Operator>>("api/operators?take=0").Result);
+                Assert.IsType<HttpRequestException>(refused.InnerException);
+            }
+            finally
+            {
+                AppConfig.Instance.ApiRoot = _fixture.ApiRoot;
+                refusing.Close();
+            }
+            // Lets the device take its first diff from the restarted stand-in, which lists every
+            // operator as added, before another test changes its root.
+            Thread.Sleep(1000);
         }
 
         [Fact]
