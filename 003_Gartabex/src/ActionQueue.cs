@@ -47,11 +47,14 @@ namespace Gartabex
         {
             int now = TimeHelper.ToUtcInt(DateTime.Now);
             CacheAction oldest;
-            while (_actions.TryPeek(out oldest))
+            lock (_locker)
             {
-                if (oldest.ActionTime + _holdInQueue >= now)
-                    break;
-                _actions.TryDequeue(out oldest);
+                while (_actions.TryPeek(out oldest))
+                {
+                    if (oldest.ActionTime + _holdInQueue >= now)
+                        break;
+                    _actions.TryDequeue(out oldest);
+                }
             }
         }
 

@@ -40,7 +40,16 @@ namespace Gartabex
             if (_timer != null)
                 return;
             _diffId = 0;
-            _timer = new Timer((x) => Refresh());
+            _timer = new Timer((x) =>
+            {
+                try
+                {
+                    Refresh();
+                }
+                catch
+                {
+                }
+            });
             _timer.Change(0, interval);
         }
 
