@@ -56,8 +56,9 @@ namespace SlpConfig
         }
 
         /// <summary>
-        /// Returns null for no site or when any step fails, including a missing settings section or
-        /// entry attribute; partial results are never returned.
+        /// Returns null for no site or when any step fails, including a missing settings section;
+        /// entries without a name or key, such as comments, are skipped. Partial results are never
+        /// returned.
         /// </summary>
         public static SlpApiConfig SlpApiConfiguration(this Site site)
         {
@@ -87,7 +88,7 @@ namespace SlpConfig
                     node = xml.SelectSingleNode("//configuration/applicationSettings/Gartabex.WebApi.Properties.Settings");
                     foreach (XmlNode child in node.ChildNodes)
                     {
-                        if (child.Attributes["name"].Value == "TokenHeader")
+                        if (child.Attributes?["name"]?.Value == "TokenHeader")
                         {
                             cfg.AuthHeader = child.FirstChild.InnerText;
                             break;
@@ -97,7 +98,7 @@ namespace SlpConfig
                     node = xml.SelectSingleNode("//configuration/appSettings");
                     foreach (XmlNode child in node.ChildNodes)
                     {
-                        if (child.Attributes["key"].Value == "RestartUri")
+                        if (child.Attributes?["key"]?.Value == "RestartUri")
                         {
                             cfg.RestartUri = child.Attributes["value"].Value;
                             break;
@@ -143,7 +144,7 @@ namespace SlpConfig
                             node = xml.SelectSingleNode("//configuration/applicationSettings/Gartabex.WebApi.Properties.Settings");
                             foreach (XmlNode child in node.ChildNodes)
                             {
-                                if (child.Attributes["name"].Value == "TokenHeader")
+                                if (child.Attributes?["name"]?.Value == "TokenHeader")
                                 {
                                     child.FirstChild.InnerText = config.AuthHeader;
                                     break;
@@ -156,7 +157,7 @@ namespace SlpConfig
                             node = xml.SelectSingleNode("//configuration/appSettings");
                             foreach (XmlNode child in node.ChildNodes)
                             {
-                                if (child.Attributes["key"].Value == "RestartUri")
+                                if (child.Attributes?["key"]?.Value == "RestartUri")
                                 {
                                     child.Attributes["value"].Value = config.RestartUri;
                                     break;

@@ -22,10 +22,13 @@ namespace SLP.Tests
     <add name=""slp"" connectionString=""Data Source=|DataDirectory|\slp.sdf;"" providerName=""System.Data.SqlServerCe.4.0"" />
   </connectionStrings>
   <appSettings>
+    <!-- Where the API asks to be restarted. -->
+    <clear />
     <add key=""RestartUri"" value="""" />
   </appSettings>
   <applicationSettings>
     <Gartabex.WebApi.Properties.Settings>
+      <!-- The header that carries the token. -->
       <setting name=""TokenHeader"" serializeAs=""String"">
         <value>SLP.AH</value>
       </setting>

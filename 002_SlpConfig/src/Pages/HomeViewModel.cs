@@ -116,7 +116,7 @@ namespace SlpConfig.Pages
                 var remoteVersion = Manager.Instance.GetRemoteVersion("slpc");
                 if (IISManager.Instance.Api.Exists) {
                     if (remoteVersion != installedVersion) {
-                        var version = installedVersion != null ? "installed " + installedVersion : "not installed";
+                        var version = installedVersion != "n/a" ? "installed " + installedVersion : "not installed";
                         return version + " - available " + remoteVersion;
                     }
 
@@ -251,7 +251,7 @@ namespace SlpConfig.Pages
 
                     var installedVersion = Manager.Instance.GetClientVersion() ?? "n/a";
                     var remoteVersion = Manager.Instance.GetRemoteVersion("slpc");
-                    if (installedVersion != null)
+                    if (installedVersion != "n/a")
                     {
                         var msg = "Installed version: " + installedVersion +
                             " ,  Upgrade version: " + remoteVersion + ". Do you want to overwrite existing installation?";

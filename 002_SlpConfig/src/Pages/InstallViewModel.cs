@@ -295,6 +295,12 @@ namespace SlpConfig.Pages
                             }
                         }
 
+                        if (Local && string.IsNullOrEmpty(Package))
+                        {
+                            MessageBox.Show("Please select application package.", Site.Name);
+                            return;
+                        }
+
                         if (Site.Exists)
                         {
                             IISManager.Instance.StopSite(Name);
@@ -351,7 +357,12 @@ namespace SlpConfig.Pages
                         IISManager.Instance.StartSite(Name);
                         Site.GetInfo();
                         OnPropertyChangedExplicit();
-                    });
+                    }).ContinueWith(t =>
+                    {
+                        info("failed: " + t.Exception.GetBaseException().Message);
+                        if (Api) (Site as ApiInfo).RestoreWebConfig();
+                        if (Site.Exists) IISManager.Instance.StartSite(Name);
+                    }, TaskContinuationOptions.OnlyOnFaulted);
                 });
             }
         }
@@ -372,7 +383,11 @@ namespace SlpConfig.Pages
                         IISManager.Instance.StartSite(Name);
                         Site.GetInfo();
                         OnPropertyChangedExplicit();
-                    });
+                    }).ContinueWith(t =>
+                    {
+                        info("failed: " + t.Exception.GetBaseException().Message);
+                        IISManager.Instance.StartSite(Name);
+                    }, TaskContinuationOptions.OnlyOnFaulted);
                 }, () => Exists);
             }
         }
