@@ -82,7 +82,7 @@ namespace SlpConfig
             {
                 try
                 {
-                    var count = Server.Sites.Count;
+                    _ = Server.Sites.Count;
                     return true;
                 }
                 catch

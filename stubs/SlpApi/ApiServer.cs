@@ -141,7 +141,7 @@ namespace SlpApi
                     else if (call == "POST api/devices/hello")
                         result = "OK";
                     else if (!_tokens.Contains(request.Headers[_tokenHeader] ?? ""))
-                        response.StatusCode = 401;
+                        response.StatusCode = (int)HttpStatusCode.Unauthorized;
                     else if (call == "GET api/operators/diff")
                         result = _operatorActions.GetDiff(long.Parse(request.QueryString["diffId"]));
                     else if (call == "GET api/operators")
@@ -159,15 +159,15 @@ namespace SlpApi
                         result = new List<EntityError>();
                     }
                     else
-                        response.StatusCode = 404;
+                        response.StatusCode = (int)HttpStatusCode.NotFound;
                 }
             }
             catch (Exception e)
             {
-                response.StatusCode = 500;
+                response.StatusCode = (int)HttpStatusCode.InternalServerError;
                 response.StatusDescription = e.GetType().Name;
             }
-            byte[] json = Encoding.UTF8.GetBytes(response.StatusCode == 200 ? result.ToJson() : "");
+            byte[] json = Encoding.UTF8.GetBytes(response.StatusCode == (int)HttpStatusCode.OK ? result.ToJson() : "");
             response.ContentType = "application/json";
             response.OutputStream.Write(json, 0, json.Length);
             response.Close();

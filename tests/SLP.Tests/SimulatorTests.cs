@@ -226,7 +226,7 @@ namespace SLP.Tests
                     try
                     {
                         var context = refusing.GetContext();
-                        context.Response.StatusCode = 401;
+                        context.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
                         context.Response.Close();
                     }
                     catch (HttpListenerException)

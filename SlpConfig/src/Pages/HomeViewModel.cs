@@ -271,7 +271,7 @@ namespace SlpConfig.Pages
                         file = Path.Combine(api.Folder, "client/version.txt");
                         client.DownloadFile(Manager.Instance.Configuration.CDN + "slpc.version.txt", file);
 
-                        var resp = client.DownloadString(api.Root + "/slpc");
+                        client.DownloadString(api.Root + "/slpc");
                     }
                     OnPropertyChanged("ClientVersion");
                 });
